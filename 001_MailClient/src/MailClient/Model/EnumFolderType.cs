@@ -1,0 +1,10 @@
+namespace MailClient.Model
+{
+    public enum EnumFolderType
+    {
+        Inbox,
+        Outbox,
+        Junk,
+        Drafts,
+    }
+}

@@ -1,0 +1,11 @@
+namespace MailClient.Model
+{
+    public enum EnumMailType 
+    {
+        Gmail,
+        OutLook,
+        Yahoo,
+        Aol,
+        Xtra
+    }
+}
