@@ -13,6 +13,11 @@ namespace MailClient.DB
     {
         private readonly DataBase DBHelper = new DataBase();
 
+        public DBOperate()
+        {
+            DBHelper.CreateUserinfoTable(DBHelper.ConnectDB("UserInfo"));
+        }
+
         private static string EscapeTableName(string tablename)
         {
             return (tablename ?? string.Empty).Replace("]", "]]");
@@ -111,6 +116,7 @@ namespace MailClient.DB
             {
                 DBHelper.CloseConnectDB(connection);
             }
+            DBHelper.CreateUserMessageTable(DBHelper.ConnectDB(account.MailAccountName));
         }
 
         /// <summary>
