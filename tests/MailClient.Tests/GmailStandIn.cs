@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using MimeKit;
 using Xunit;
@@ -14,7 +12,8 @@ namespace MailClient.Tests
 {
     /// <summary>
     /// Runs stubs/gmail/gmail_standin.py (Gmail's IMAP and SMTP, Google's sign-in) on 127.0.0.1 for the
-    /// tests of one collection; the run maps the code's host names there in /etc/hosts (README).
+    /// tests of one collection; the run maps the code's host names there in /etc/hosts and trusts
+    /// the stand-in's certificate (README).
     /// </summary>
     public sealed class GmailStandIn : IDisposable
     {
@@ -32,11 +31,6 @@ namespace MailClient.Tests
                 stubs = Path.GetDirectoryName(stubs.TrimEnd(Path.DirectorySeparatorChar));
             }
             stubs = Path.Combine(stubs, "stubs", "gmail");
-            string pem = File.ReadAllText(Path.Combine(stubs, "cert.pem"));
-            int start = pem.IndexOf("-----BEGIN CERTIFICATE-----") + 27;
-            string hash = new X509Certificate2(Convert.FromBase64String(pem.Substring(start, pem.IndexOf("-----END CERTIFICATE-----") - start))).GetCertHashString();
-            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate != null && certificate.GetCertHashString() == hash;
-
             Directory.CreateDirectory(DataPath);
             File.WriteAllText(Path.Combine(DataPath, "accounts.json"), "{" + string.Join(",", Accounts.Select(a => "\"" + a + "\": \"" + Password + "\"")) + "}");
             process = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(stubs, "gmail_standin.py") + "\" \"" + DataPath + "\"") { UseShellExecute = false });
