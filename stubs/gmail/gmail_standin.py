@@ -203,7 +203,7 @@ class ImapHandler(LineHandler):
                     parts = "UID %d" % uid
                     if "FLAGS" in items.upper():
                         parts += " FLAGS (%s)" % ("\\Seen" if seen else "")
-                    if "BODY" in items.upper() or "RFC822" in items.upper():
+                    if "BODY" in items.upper():
                         with open(path, "rb") as f:
                             body = f.read()
                         self.wfile.write(("* %d FETCH (%s BODY[] {%d}\r\n" % (uid, parts, len(body))).encode())

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using MailClient.AuthTools;
@@ -44,7 +45,7 @@ namespace MailClient.Tests
             {
                 HttpResponseMessage response = await browser.GetAsync(url);
                 Assert.Equal(HttpStatusCode.Found, response.StatusCode);
-                return response.Headers.Location.Query.Split('&').Single(p => p.TrimStart('?').StartsWith("code=")).TrimStart('?').Substring(5);
+                return Regex.Match(response.Headers.Location.Query, "[?&]code=([^&]+)").Groups[1].Value;
             }
         }
 
