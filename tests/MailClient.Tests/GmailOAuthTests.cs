@@ -49,11 +49,11 @@ namespace MailClient.Tests
             }
         }
 
-        private static async Task<OAuthToken> SignIn()
+        private async Task<OAuthToken> SignIn()
         {
             string verifier = PkceUtil.GenerateCodeVerifier();
             string code = await AuthorizationCode(PkceUtil.GenerateCodeChallenge(verifier));
-            return await new GoogleOAuthService(new DpapiTokenStore(User)).ExchangeCodeForTokenAsync(code, verifier);
+            return await new GoogleOAuthService(store).ExchangeCodeForTokenAsync(code, verifier);
         }
 
         [Fact]
