@@ -76,7 +76,7 @@ namespace MailClient.Tests
         }
 
         [Fact]
-        public async Task SendDeliversTheMessageWithItsAttachment()
+        public async Task SendDeliversTheMessageWithItsAttachmentAndAMissingOneIsReported()
         {
             string attachment = TestFolder.File("invoice.txt", "total: 42");
             MimeMessage message = MessageTool.CreateMessage("<p>See attached</p>", "Invoice", "sender@gmail.com",
@@ -89,6 +89,10 @@ namespace MailClient.Tests
             Assert.Equal(new[] { "Send success." }, infos);
             MimeMessage delivered = standIn.Inbox("receiver@gmail.com").Single(m => m.Subject == "Invoice");
             Assert.Equal("invoice.txt", ((MimePart)delivered.Attachments.Single()).FileName);
+
+            // An attachment that is gone stops the message instead of leaving it and the ones after it out.
+            Assert.Throws<FileNotFoundException>(() => MessageTool.CreateMessage("<p>See attached</p>", "Invoice", "sender@gmail.com",
+                new List<string> { "receiver@gmail.com" }, new List<string>(), new List<string> { Path.Combine(TestFolder.Path, "gone.txt"), attachment }));
         }
 
         [Fact]

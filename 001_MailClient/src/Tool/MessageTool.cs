@@ -117,6 +117,7 @@ namespace MailClient.Tool
             }
             catch (Exception)
             {
+                throw;
             }
             bodyBuilder.Body = multipart;
             return bodyBuilder;

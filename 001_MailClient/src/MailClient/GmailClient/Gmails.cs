@@ -206,7 +206,7 @@ namespace MailClient.GmailClient
                         if (emailtoken == null) return result;
                         if (emailtoken.IsExpired())
                         {
-                            await _oauth.RefreshAsync(emailtoken.RefreshToken);
+                            emailtoken = await _oauth.RefreshAsync(emailtoken.RefreshToken) ?? emailtoken;
                         }
 
                         auth2 = new SaslMechanismOAuth2(username, emailtoken.AccessToken);
@@ -292,7 +292,7 @@ namespace MailClient.GmailClient
                         if (emailtoken == null) return false;
                         if (emailtoken.IsExpired())
                         {
-                            await _oauth.RefreshAsync(emailtoken.RefreshToken);
+                            emailtoken = await _oauth.RefreshAsync(emailtoken.RefreshToken) ?? emailtoken;
                         }
 
                         auth2 = new SaslMechanismOAuth2(username, emailtoken.AccessToken);
