@@ -1,4 +1,4 @@
-using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
@@ -25,10 +25,10 @@ namespace MailClientCustomControl
             MyViewText.Text = text;
         }
 
-        public void Begin()
+        public async void Begin()
         {
             beginstoryboard.Storyboard.Begin();
-            Thread.Sleep(500);
+            await Task.Delay(500);
             this.Close();
         }
     }
