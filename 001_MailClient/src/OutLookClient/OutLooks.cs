@@ -28,7 +28,7 @@ namespace MailClient.OutLookClient
         public List<MimeMessage> ReceiveMail(string username, string password, CancellationToken token)
         {
             string mailPath = System.IO.Path.Combine(MessageTool.GetPath(), username);
-            string inbox = System.IO.Path.Combine(mailPath, "inbox");
+            string inboxPath = System.IO.Path.Combine(mailPath, "inbox");
             string outBox = System.IO.Path.Combine(mailPath, "outbox");
             string junk = System.IO.Path.Combine(mailPath, "junk");
             string drafts = System.IO.Path.Combine(mailPath, "drafts");
@@ -36,9 +36,9 @@ namespace MailClient.OutLookClient
             {
                 Directory.CreateDirectory(mailPath);
             }
-            if (!Directory.Exists(inbox))
+            if (!Directory.Exists(inboxPath))
             {
-                Directory.CreateDirectory(inbox);
+                Directory.CreateDirectory(inboxPath);
             }
             if (!Directory.Exists(outBox))
             {
@@ -52,7 +52,7 @@ namespace MailClient.OutLookClient
             {
                 Directory.CreateDirectory(drafts);
             }
-            List<MimeMessage> mims = new List<MimeMessage>();
+            List<MimeMessage> messages = new List<MimeMessage>();
             using (var client = new ImapClient())
             {
                 try
@@ -71,29 +71,29 @@ namespace MailClient.OutLookClient
                     }));
                     return null;
                 }
-                var inboxs = client.Inbox;
-                inboxs.Open(FolderAccess.ReadOnly);
+                var inbox = client.Inbox;
+                inbox.Open(FolderAccess.ReadOnly);
                 try
                 {
                     foreach (UniqueId uid in client.Inbox.Search(SearchQuery.All))
                     {
-                        string strmid = "";
-                        var message = inboxs.GetMessage(uid, token);
+                        string messageid = "";
+                        var message = inbox.GetMessage(uid, token);
                         if (message.MessageId != null)
                         {
-                            strmid = MessageTool.FilterString(message.MessageId);
-                            message.MessageId = strmid;
+                            messageid = MessageTool.FilterString(message.MessageId);
+                            message.MessageId = messageid;
                         }
-                        if (!System.IO.File.Exists(System.IO.Path.Combine(inbox, strmid + ".eml")))
+                        if (!System.IO.File.Exists(System.IO.Path.Combine(inboxPath, messageid + ".eml")))
                         {
-                            tools.Write(System.IO.Path.Combine(inbox, strmid + ".eml"), message);
-                            MimeMessageModel mmm = new MimeMessageModel();
-                            mmm.Messageid = strmid;
-                            mmm.MessageSubject = message.Subject;
-                            mmm.MessageState = "Visible";
-                            mmm.Messageimportant = "Hidden";
-                            mmm.MessageLable = "";
-                            DBOperaHelper.InsertMimeMessage(mmm, username, "inbox");
+                            tools.Write(System.IO.Path.Combine(inboxPath, messageid + ".eml"), message);
+                            MimeMessageModel mimeMessageModel = new MimeMessageModel();
+                            mimeMessageModel.Messageid = messageid;
+                            mimeMessageModel.MessageSubject = message.Subject;
+                            mimeMessageModel.MessageState = "Visible";
+                            mimeMessageModel.Messageimportant = "Hidden";
+                            mimeMessageModel.MessageLable = "";
+                            DBOperaHelper.InsertMimeMessage(mimeMessageModel, username, "inbox");
                         }
                     }
                 }
@@ -106,7 +106,7 @@ namespace MailClient.OutLookClient
                         custom.Show();
                         custom.Begin();
                     }));
-                    return mims;
+                    return messages;
                 }
                 catch(Exception ex)
                 {
@@ -117,18 +117,18 @@ namespace MailClient.OutLookClient
                         custom.Show();
                         custom.Begin();
                     }));
-                    return mims;
+                    return messages;
                 }
-                inboxs.Close();
+                inbox.Close();
                 client.Disconnect(true);
             }
-            return mims;
+            return messages;
         }
 
-        public List<MimeMessage> ReceiveNewMail(string username, string password, CancellationToken token,Action<int,int> pro)
+        public List<MimeMessage> ReceiveNewMail(string username, string password, CancellationToken token,Action<int,int> onProgress)
         {
             string mailPath = System.IO.Path.Combine(MessageTool.GetPath(), username);
-            string inbox = System.IO.Path.Combine(mailPath, "inbox");
+            string inboxPath = System.IO.Path.Combine(mailPath, "inbox");
             string outBox = System.IO.Path.Combine(mailPath, "outbox");
             string junk = System.IO.Path.Combine(mailPath, "junk");
             string drafts = System.IO.Path.Combine(mailPath, "drafts");
@@ -136,9 +136,9 @@ namespace MailClient.OutLookClient
             {
                 Directory.CreateDirectory(mailPath);
             }
-            if (!Directory.Exists(inbox))
+            if (!Directory.Exists(inboxPath))
             {
-                Directory.CreateDirectory(inbox);
+                Directory.CreateDirectory(inboxPath);
             }
             if (!Directory.Exists(outBox))
             {
@@ -152,7 +152,7 @@ namespace MailClient.OutLookClient
             {
                 Directory.CreateDirectory(drafts);
             }
-            List<MimeMessage> mims = new List<MimeMessage>();
+            List<MimeMessage> messages = new List<MimeMessage>();
             using (var client = new ImapClient())
             {
                 try
@@ -171,40 +171,40 @@ namespace MailClient.OutLookClient
                     }));
                     return null;
                 }
-                var inboxs = client.Inbox;
-                inboxs.Open(FolderAccess.ReadOnly);
+                var inbox = client.Inbox;
+                inbox.Open(FolderAccess.ReadOnly);
                 try
                 {
-                    var lists = client.Inbox.Search(SearchQuery.NotSeen);
-                    if (pro != null)
+                    var ids = client.Inbox.Search(SearchQuery.NotSeen);
+                    if (onProgress != null)
                     {
-                        pro(0, lists.Count);
+                        onProgress(0, ids.Count);
                     }
-                    int ix = 1;
-                    foreach (UniqueId uid in lists)
+                    int i = 1;
+                    foreach (UniqueId uid in ids)
                     {
-                        string strmid = "";
-                        var message = inboxs.GetMessage(uid, token);
-                        if (pro != null)
+                        string messageid = "";
+                        var message = inbox.GetMessage(uid, token);
+                        if (onProgress != null)
                         {
-                            pro(ix, lists.Count);
+                            onProgress(i, ids.Count);
                         }
-                        ix++;
+                        i++;
                         if (message.MessageId != null)
                         {
-                            strmid = MessageTool.FilterString(message.MessageId);
-                            message.MessageId = strmid;
+                            messageid = MessageTool.FilterString(message.MessageId);
+                            message.MessageId = messageid;
                         }
-                        if (!File.Exists(System.IO.Path.Combine(inbox, strmid + ".eml")))
+                        if (!File.Exists(System.IO.Path.Combine(inboxPath, messageid + ".eml")))
                         {
-                            tools.Write(System.IO.Path.Combine(inbox, strmid + ".eml"), message);
-                            MimeMessageModel mmm = new MimeMessageModel();
-                            mmm.Messageid = strmid;
-                            mmm.MessageSubject = message.Subject;
-                            mmm.MessageState = "Visible";
-                            mmm.Messageimportant = "Hidden";
-                            mmm.MessageLable = "";
-                            DBOperaHelper.InsertMimeMessage(mmm, username, "inbox");
+                            tools.Write(System.IO.Path.Combine(inboxPath, messageid + ".eml"), message);
+                            MimeMessageModel mimeMessageModel = new MimeMessageModel();
+                            mimeMessageModel.Messageid = messageid;
+                            mimeMessageModel.MessageSubject = message.Subject;
+                            mimeMessageModel.MessageState = "Visible";
+                            mimeMessageModel.Messageimportant = "Hidden";
+                            mimeMessageModel.MessageLable = "";
+                            DBOperaHelper.InsertMimeMessage(mimeMessageModel, username, "inbox");
                         }
                     }
                 }
@@ -217,7 +217,7 @@ namespace MailClient.OutLookClient
                         custom.Show();
                         custom.Begin();
                     }));
-                    return mims;
+                    return messages;
                 }
                 catch (Exception ex)
                 {
@@ -228,12 +228,12 @@ namespace MailClient.OutLookClient
                         custom.Show();
                         custom.Begin();
                     }));
-                    return mims;
+                    return messages;
                 }
-                inboxs.Close();
+                inbox.Close();
                 client.Disconnect(true);
             }
-            return mims;
+            return messages;
         }
         /// <summary>
         /// Send the email message

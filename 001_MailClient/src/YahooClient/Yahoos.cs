@@ -130,7 +130,7 @@ namespace MailClient.YahooClient
             return messages;
         }
 
-        public List<MimeMessage> ReceiveNewMail(string username, string password, CancellationToken token, Action<int, int> pro)
+        public List<MimeMessage> ReceiveNewMail(string username, string password, CancellationToken token, Action<int, int> onProgress)
         {
             string base_path = Path.Combine(MessageTool.GetPath(), username);
             string path_inbox = Path.Combine(base_path, "inbox");
@@ -183,9 +183,9 @@ namespace MailClient.YahooClient
                 try
                 {
                     IList<UniqueId> ids= client.Inbox.Search(SearchQuery.NotSeen);
-                    if (pro != null)
+                    if (onProgress != null)
                     {
-                        pro(0, ids.Count);
+                        onProgress(0, ids.Count);
                     }
                     int i = 1;
                     foreach (UniqueId uid in ids)
@@ -193,9 +193,9 @@ namespace MailClient.YahooClient
                         string messageid = "";
                         MimeMessage message = inbox.GetMessage(uid, token);
                         // set progress bar
-                        if (pro!=null)
+                        if (onProgress!=null)
                         {
-                            pro(i, ids.Count);
+                            onProgress(i, ids.Count);
                         }
                         i++;                  
                         if (message.MessageId != null)
