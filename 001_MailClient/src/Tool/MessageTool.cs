@@ -68,16 +68,16 @@ namespace MailClient.Tool
         //generate mailmessage
         public static MimeMessage CreateMessage(string Mailbody, string MailSubject, string MailFrom, List<string> MailTo, List<string> MailCc, List<string> Filepath)
         {
-            var bodyBuilder = new MimeMessage();
-            bodyBuilder.MessageId = System.Guid.NewGuid().ToString();
-            bodyBuilder.Subject = MailSubject;
+            var message = new MimeMessage();
+            message.MessageId = System.Guid.NewGuid().ToString();
+            message.Subject = MailSubject;
             string[] strArray = MailFrom.Split('@');
             string fromname = "";
             if (strArray.Length != 0)
             {
                 fromname = strArray[0];
             }
-            bodyBuilder.From.Add(new MailboxAddress(fromname, MailFrom));
+            message.From.Add(new MailboxAddress(fromname, MailFrom));
             foreach (string mailto in MailTo)
             {
                 string[] toaddr = mailto.Split('@');
@@ -86,7 +86,7 @@ namespace MailClient.Tool
                 {
                     toname = toaddr[0];
                 }
-                bodyBuilder.To.Add(new MailboxAddress(toname, mailto));
+                message.To.Add(new MailboxAddress(toname, mailto));
             }
             foreach (string mailcc in MailCc)
             {
@@ -96,31 +96,24 @@ namespace MailClient.Tool
                 {
                     ccname = ccaddr[0];
                 }
-                bodyBuilder.Cc.Add(new MailboxAddress(ccname, mailcc));
+                message.Cc.Add(new MailboxAddress(ccname, mailcc));
             }
             var multipart = new Multipart("mixed");
             TextPart textPart = new TextPart(TextFormat.Html) { Text = Mailbody };
             multipart.Add(textPart);
-            try
+            foreach (string path in Filepath)
             {
-                foreach (string path in Filepath)
+                MimePart attachment = new MimePart()
                 {
-                    MimePart attachment = new MimePart()
-                    {
-                        FileName = Path.GetFileName(path),
-                        Content = new MimeContent(File.OpenRead(path), ContentEncoding.Default),
-                        ContentDisposition = new ContentDisposition(ContentDisposition.Attachment),
-                        ContentTransferEncoding = ContentEncoding.Base64
-                    };
-                    multipart.Add(attachment);
-                }
+                    FileName = Path.GetFileName(path),
+                    Content = new MimeContent(File.OpenRead(path), ContentEncoding.Default),
+                    ContentDisposition = new ContentDisposition(ContentDisposition.Attachment),
+                    ContentTransferEncoding = ContentEncoding.Base64
+                };
+                multipart.Add(attachment);
             }
-            catch (Exception)
-            {
-                throw;
-            }
-            bodyBuilder.Body = multipart;
-            return bodyBuilder;
+            message.Body = multipart;
+            return message;
         }
 
         public static string UnicodeToString(string unicode)
