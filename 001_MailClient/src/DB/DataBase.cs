@@ -28,37 +28,30 @@ namespace MailClient.DB
         /// <returns></returns>
         private static string GetDbPassword()
         {
-            try
+            if (File.Exists(DbKeyFilePath))
             {
-                if (File.Exists(DbKeyFilePath))
-                {
-                    var encrypted = File.ReadAllBytes(DbKeyFilePath);
-                    var plainBytes = System.Security.Cryptography.ProtectedData.Unprotect(
-                        encrypted, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                    return Encoding.UTF8.GetString(plainBytes);
-                }
-
-                // 首次使用：生成高强度随机密码（32 字节 Base64）并用 DPAPI 加密保存
-                var raw = new byte[32];
-                using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
-                    rng.GetBytes(raw);
-                var password = Convert.ToBase64String(raw);
-
-                var encryptedNew = System.Security.Cryptography.ProtectedData.Protect(
-                    Encoding.UTF8.GetBytes(password), null,
-                    System.Security.Cryptography.DataProtectionScope.CurrentUser);
-
-                var dir = Path.GetDirectoryName(DbKeyFilePath);
-                if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
-                    Directory.CreateDirectory(dir);
-                File.WriteAllBytes(DbKeyFilePath, encryptedNew);
-
-                return password;
+                var encrypted = File.ReadAllBytes(DbKeyFilePath);
+                var plainBytes = System.Security.Cryptography.ProtectedData.Unprotect(
+                    encrypted, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                return Encoding.UTF8.GetString(plainBytes);
             }
-            catch
-            {
-                throw;
-            }
+
+            // 首次使用：生成高强度随机密码（32 字节 Base64）并用 DPAPI 加密保存
+            var raw = new byte[32];
+            using (var rng = System.Security.Cryptography.RandomNumberGenerator.Create())
+                rng.GetBytes(raw);
+            var password = Convert.ToBase64String(raw);
+
+            var encryptedNew = System.Security.Cryptography.ProtectedData.Protect(
+                Encoding.UTF8.GetBytes(password), null,
+                System.Security.Cryptography.DataProtectionScope.CurrentUser);
+
+            var dir = Path.GetDirectoryName(DbKeyFilePath);
+            if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
+                Directory.CreateDirectory(dir);
+            File.WriteAllBytes(DbKeyFilePath, encryptedNew);
+
+            return password;
         }
 
         private static string BuildEncryptedConnectionString(string dbPath)
