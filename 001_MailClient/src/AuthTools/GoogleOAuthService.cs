@@ -86,7 +86,7 @@ namespace MailClient.AuthTools
             // 2. 构造授权 URL
             string scopeParam = System.Uri.EscapeDataString(string.Join(" ", Scopes));
             string authUrl =
-                "https://accounts.google.com/o/oauth2/v2/auth" +
+                AuthorizationEndpoint +
                 "?response_type=code" +
                 $"&client_id={System.Uri.EscapeDataString(ClientId)}" +
                 $"&redirect_uri={System.Uri.EscapeDataString(RedirectUri)}" +
@@ -133,8 +133,7 @@ namespace MailClient.AuthTools
                     }
 
                     // 4. 用 code + codeVerifier 换 Token
-                    OAuthToken token = await ExchangeCodeForTokenAsync(code, codeVerifier);
-                    return token;
+                    return await ExchangeCodeForTokenAsync(code, codeVerifier);
                 }
                 catch (System.Exception)
                 {
