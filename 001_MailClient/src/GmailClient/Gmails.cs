@@ -200,13 +200,13 @@ namespace MailClient.GmailClient
                     {
                         // 重新获取 token（会触发浏览器登录）
                         ITokenStore store = new DpapiTokenStore(username, "PrivaliaMailApp");
-                        var _oauth = new GoogleOAuthService(store);
+                        var oauth = new GoogleOAuthService(store);
 
-                        var emailtoken = await _oauth.GetOrLoginAsync(CancellationToken.None);
+                        var emailtoken = await oauth.GetOrLoginAsync(CancellationToken.None);
                         if (emailtoken == null) return result;
                         if (emailtoken.IsExpired())
                         {
-                            emailtoken = await _oauth.RefreshAsync(emailtoken.RefreshToken) ?? emailtoken;
+                            emailtoken = await oauth.RefreshAsync(emailtoken.RefreshToken) ?? emailtoken;
                         }
 
                         auth2 = new SaslMechanismOAuth2(username, emailtoken.AccessToken);
@@ -286,13 +286,13 @@ namespace MailClient.GmailClient
                     {
                         // 重新获取 token（会触发浏览器登录）
                         ITokenStore store = new DpapiTokenStore(username, "PrivaliaMailApp");
-                        var _oauth = new GoogleOAuthService(store);
+                        var oauth = new GoogleOAuthService(store);
 
-                        var emailtoken = await _oauth.GetOrLoginAsync(CancellationToken.None);
+                        var emailtoken = await oauth.GetOrLoginAsync(CancellationToken.None);
                         if (emailtoken == null) return false;
                         if (emailtoken.IsExpired())
                         {
-                            emailtoken = await _oauth.RefreshAsync(emailtoken.RefreshToken) ?? emailtoken;
+                            emailtoken = await oauth.RefreshAsync(emailtoken.RefreshToken) ?? emailtoken;
                         }
 
                         auth2 = new SaslMechanismOAuth2(username, emailtoken.AccessToken);
