@@ -274,7 +274,7 @@ namespace MailClient.DB
         //查询邮件的已阅读信息
         public List<MimeMessageModel> GetReadMimeMessage(string AccountMailName, string tablename)
         {
-            string statenum = MessageTool.StringToUnicode("Hidden");
+            string state = MessageTool.StringToUnicode("Hidden");
             List<MimeMessageModel> mimes = new List<MimeMessageModel>();
             SQLiteConnection connection = DBHelper.ConnectDB(AccountMailName);
             DBHelper.OpenConnectDB(connection);
@@ -284,7 +284,7 @@ namespace MailClient.DB
                 string sql = "select * from [" + EscapeTableName(tablename) + "] where MessageState = @state;";
                 using (var cmd = new SQLiteCommand(sql, connection))
                 {
-                    cmd.Parameters.AddWithValue("@state", statenum);
+                    cmd.Parameters.AddWithValue("@state", state);
                     using (SQLiteDataReader reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
@@ -313,7 +313,7 @@ namespace MailClient.DB
         //查询邮件的未阅读信息
         public List<MimeMessageModel> GetUnReadMimeMessage(string AccountMailName, string tablename)
         {
-            string statenum = MessageTool.StringToUnicode("Visible");
+            string state = MessageTool.StringToUnicode("Visible");
             List<MimeMessageModel> mimes = new List<MimeMessageModel>();
             SQLiteConnection connection = DBHelper.ConnectDB(AccountMailName);
             DBHelper.OpenConnectDB(connection);
@@ -323,7 +323,7 @@ namespace MailClient.DB
                 string sql = "select * from [" + EscapeTableName(tablename) + "] where MessageState = @state;";
                 using (var cmd = new SQLiteCommand(sql, connection))
                 {
-                    cmd.Parameters.AddWithValue("@state", statenum);
+                    cmd.Parameters.AddWithValue("@state", state);
                     using (SQLiteDataReader reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
