@@ -12,6 +12,7 @@ using MailClient.GmailClient;
 using MailClient.MFactory;
 using MailClient.Model;
 using MailClient.Tool;
+using MailKit.Security;
 using MimeKit;
 using Xunit;
 
@@ -92,6 +93,13 @@ namespace MailClient.Tests
             Assert.Empty(errors);
             Assert.Single(standIn.Inbox("receiver@gmail.com"), m => m.Subject == "Sent by OAuth");
             Assert.Equal(token.AccessToken, store.LoadToken().AccessToken);
+
+            // A caller's own mechanism with a valid token is used, even with nothing in the store.
+            store.ClearToken();
+            message.Subject = "Sent by the caller's mechanism";
+            Assert.True(await gmails.SendGmailMessageAsync(User, new SaslMechanismOAuth2(User, token.AccessToken), message, CancellationToken.None, errors.Add));
+            Assert.Empty(errors);
+            Assert.Single(standIn.Inbox("receiver@gmail.com"), m => m.Subject == message.Subject);
         }
 
         [Fact]

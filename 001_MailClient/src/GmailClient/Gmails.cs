@@ -196,13 +196,13 @@ namespace MailClient.GmailClient
             {
                 try
                 {
-                    if (auth2 == null || !auth2.IsAuthenticated)
+                    if (auth2 == null)
                     {
                         // 重新获取 token（会触发浏览器登录）
                         ITokenStore store = new DpapiTokenStore(username, "PrivaliaMailApp");
                         var oauth = new GoogleOAuthService(store);
 
-                        var emailtoken = await oauth.GetOrLoginAsync(CancellationToken.None);
+                        var emailtoken = await oauth.GetOrLoginAsync(token);
                         if (emailtoken == null) return result;
                         if (emailtoken.IsExpired())
                         {
@@ -282,13 +282,13 @@ namespace MailClient.GmailClient
             {
                 using (var client = new SmtpClient())
                 {
-                    if (auth2 == null || !auth2.IsAuthenticated)
+                    if (auth2 == null)
                     {
                         // 重新获取 token（会触发浏览器登录）
                         ITokenStore store = new DpapiTokenStore(username, "PrivaliaMailApp");
                         var oauth = new GoogleOAuthService(store);
 
-                        var emailtoken = await oauth.GetOrLoginAsync(CancellationToken.None);
+                        var emailtoken = await oauth.GetOrLoginAsync(token);
                         if (emailtoken == null) return false;
                         if (emailtoken.IsExpired())
                         {
