@@ -44,6 +44,15 @@ namespace MailClient.Tests
             dataBase.CloseConnectDB(connection);
             Assert.DoesNotContain(rows, a => a.MailPassword.Contains("secret"));
 
+            // A row that cannot be read is an error, not an empty list of accounts.
+            AccountModel unreadable = Account("accounts-unreadable@mail.com", "", EnumMailType.Gmail);
+            operate.InsertUsers(unreadable);
+            dataBase.OpenConnectDB(connection);
+            dataBase.ExecuteNonQuery("update Users set MailType = 'Unknown' where MailAccountName = 'accounts-unreadable@mail.com';", connection);
+            dataBase.CloseConnectDB(connection);
+            Assert.Throws<System.ArgumentException>(() => operate.SelectAllUsers());
+            operate.DelUsers(unreadable);
+
             operate.DelUsers(gmail);
             Assert.False(operate.QueryUserIsSave(gmail));
             Assert.True(operate.QueryUserIsSave(yahoo));

@@ -160,9 +160,6 @@ namespace MailClient.DB
                     model.MailPassword = UnprotectPassword(model.MailPassword);
                 }
             }
-            catch (Exception)
-            {
-            }
             finally
             {
                 DBHelper.CloseConnectDB(connection);
