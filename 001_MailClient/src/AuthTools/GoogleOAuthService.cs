@@ -135,12 +135,16 @@ namespace MailClient.AuthTools
                     // 4. 用 code + codeVerifier 换 Token
                     return await ExchangeCodeForTokenAsync(code, codeVerifier);
                 }
-                catch (System.Exception)
+                catch (System.Exception) when (ct.IsCancellationRequested)
                 {
                     if (ct.IsCancellationRequested)
                     {
                         ct.ThrowIfCancellationRequested();
                     }
+                }
+                finally
+                {
+                    listener.Stop();
                 }
                 return null;
 
