@@ -77,7 +77,7 @@ namespace MailClient.OutLookClient
                 {
                     foreach (UniqueId uid in client.Inbox.Search(SearchQuery.All))
                     {
-                        string messageid = "";
+                        string messageid = "uid_" + uid.Id;
                         var message = inbox.GetMessage(uid, token);
                         if (message.MessageId != null)
                         {
@@ -183,7 +183,7 @@ namespace MailClient.OutLookClient
                     int i = 1;
                     foreach (UniqueId uid in ids)
                     {
-                        string messageid = "";
+                        string messageid = "uid_" + uid.Id;
                         var message = inbox.GetMessage(uid, token);
                         if (onProgress != null)
                         {

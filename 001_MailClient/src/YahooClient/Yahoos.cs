@@ -80,7 +80,7 @@ namespace MailClient.YahooClient
                 {
                     foreach (UniqueId uid in client.Inbox.Search(SearchQuery.All))
                     {
-                        string messageid = "";
+                        string messageid = "uid_" + uid.Id;
                         MimeMessage message = inbox.GetMessage(uid, token);                  
                         if (message.MessageId != null)
                         {
@@ -190,7 +190,7 @@ namespace MailClient.YahooClient
                     int i = 1;
                     foreach (UniqueId uid in ids)
                     {
-                        string messageid = "";
+                        string messageid = "uid_" + uid.Id;
                         MimeMessage message = inbox.GetMessage(uid, token);
                         // set progress bar
                         if (onProgress!=null)
