@@ -27,10 +27,11 @@ namespace MailClient.Tool
                 try
                 {
                     //try get system icon by file type
-                    o = Imaging.CreateBitmapSourceFromHIcon(
-                  FindIconForFilename(value.ToString(), true).Handle,
-                  Int32Rect.Empty,
-                  BitmapSizeOptions.FromEmptyOptions());
+                    using (System.Drawing.Icon icon = FindIconForFilename(value.ToString(), true))
+                        o = Imaging.CreateBitmapSourceFromHIcon(
+                      icon.Handle,
+                      Int32Rect.Empty,
+                      BitmapSizeOptions.FromEmptyOptions());
                 }
                 catch (Exception e)
                 {
@@ -99,7 +100,7 @@ namespace MailClient.Tool
         // Call unmanaged methods
         private static class Shell32
         {
-            private const int MaxPath = 256;
+            private const int MaxPath = 260;
             [DllImport("Shell32.dll")]
             public static extern IntPtr SHGetFileInfo(
                 string pszPath,
