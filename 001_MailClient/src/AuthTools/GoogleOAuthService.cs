@@ -137,10 +137,7 @@ namespace MailClient.AuthTools
                 }
                 catch (System.Exception) when (ct.IsCancellationRequested)
                 {
-                    if (ct.IsCancellationRequested)
-                    {
-                        ct.ThrowIfCancellationRequested();
-                    }
+                    ct.ThrowIfCancellationRequested();
                 }
                 finally
                 {
